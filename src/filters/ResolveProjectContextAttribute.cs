@@ -3,6 +3,7 @@ namespace SharpDocs.Filters;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.DependencyInjection;
+using SharpDocs.Controllers;
 using SharpDocs.Services;
 
 /// <summary>
@@ -52,6 +53,7 @@ public sealed class ResolveProjectContextAttribute : Attribute, IActionFilter
         var pack = project.GetLocale(locale);
         var ctx = new ProjectContext(project, pack, locale);
         context.HttpContext.SetProjectContext(ctx);
+        context.HttpContext.Response.Cookies.Append(HomeController.LocaleCookieName, locale);
 
         if (context.Controller is Controller controller)
         {
