@@ -16,13 +16,15 @@ namespace SharpDocs.Tests;
 public sealed class DocsHost : IAsyncDisposable
 {
     private readonly WebApplication _app;
+    private readonly string _root;
 
     public string Url { get; }
     public HttpClient Client { get; }
 
-    private DocsHost(WebApplication app)
+    private DocsHost(WebApplication app, string root)
     {
         _app = app;
+        _root = root;
         Url = app.Urls.First();
         Client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
         {
@@ -33,7 +35,7 @@ public sealed class DocsHost : IAsyncDisposable
     /// <summary>A single-project docs root in en and sv, as the example ships it.</summary>
     public static readonly Dictionary<string, string> Site = new()
     {
-        ["content/sharpdocs.json"] = """{ "title": "Root title", "locales": ["en", "sv"], "defaultLocale": "en" }""",
+        ["content/sharpdocs.json"] = """{ "title": "Root title", "github": "https://example.com/repo", "locales": ["en", "sv"], "defaultLocale": "en" }""",
         ["content/site.json"] = """
             { "title": "Docs", "sidebar": [ { "label": "Start", "items": [
                 { "label": "Home", "slug": "index" }, { "label": "Example", "slug": "getting-started/example" } ] } ] }
@@ -80,7 +82,7 @@ public sealed class DocsHost : IAsyncDisposable
         var app = builder.Build();
         app.MapSharpDocs();
         await app.StartAsync();
-        return new DocsHost(app);
+        return new DocsHost(app, root);
     }
 
     /// <summary>Writes a .nupkg (a zip holding a .nuspec) whose metadata is "id version description".</summary>
@@ -114,5 +116,6 @@ public sealed class DocsHost : IAsyncDisposable
         Client.Dispose();
         await _app.StopAsync();
         await _app.DisposeAsync();
+        Directory.Delete(_root, recursive: true);
     }
 }

@@ -44,6 +44,7 @@ public sealed class SiteTests(SiteFixture fixture) : IClassFixture<SiteFixture>
         Assert.Equal(200, status);
         Assert.Contains("<h1>Example page</h1>", body);
         Assert.Contains("<strong>Docs</strong>", body);
+        Assert.Contains("""<a href="https://example.com/repo">Source</a>""", body);
         Assert.Contains("""<a href="/en/getting-started/example" class="active" aria-current="page">Example</a>""", body);
         Assert.Contains("""<a href="/en/index">Home</a>""", body);
         Assert.Contains("""<a href="#install">Install</a>""", body);
