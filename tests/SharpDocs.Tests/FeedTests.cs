@@ -63,7 +63,7 @@ public sealed class FeedTests
     [Fact]
     public async Task Manifest_lists_each_projects_own_packages()
     {
-        var files = Packages("content/alpha/artifacts", "Alpha.Lib 1.0.0 a", "Alpha.Lib 1.2.0 a");
+        var files = Packages("content/alpha/artifacts", "Alpha.Lib 1.0.0 a", "Alpha.Lib 1.10.0 a", "Alpha.Lib 1.2.0 a");
         foreach (var (path, text) in Packages("content/beta/out", "Beta.Lib 3.0.0 b").Where(f => f.Key.EndsWith(".nupkg")))
             files[path] = text;
         foreach (var (dir, artifacts) in new[] { ("alpha", ""), ("beta", """, "artifacts": "out" """) })
@@ -75,7 +75,11 @@ public sealed class FeedTests
         files["content/sharpdocs.json"] = """{ "projects": [ { "id": "alpha", "path": "alpha" }, { "id": "beta", "path": "beta" } ] }""";
         await using var host = await DocsHost.StartAsync(files);
 
-        Assert.Equal("""[{"id":"Alpha.Lib","versions":["1.0.0","1.2.0"]}]""", (await host.GetAsync("/docs/alpha/packages")).Body);
+        Assert.Equal("""[{"id":"Alpha.Lib","versions":["1.0.0","1.2.0","1.10.0"]}]""", (await host.GetAsync("/docs/alpha/packages")).Body);
+        // Versions order by number, not as text, in the feed too.
+        Assert.Equal("1.10.0", (await JsonAsync(host, "/v3/search?q=alpha")).GetProperty("data")[0].GetProperty("version").GetString());
+        Assert.Equal("""{"versions":["1.0.0","1.2.0","1.10.0"]}""", (await host.GetAsync("/v3/flatcontainer/alpha.lib/index.json")).Body);
+        Assert.Equal("1.10.0", (await JsonAsync(host, "/v3/registration/alpha.lib/index.json")).GetProperty("items")[0].GetProperty("upper").GetString());
         Assert.Equal("""[{"id":"Beta.Lib","versions":["3.0.0"]}]""", (await host.GetAsync("/docs/beta/packages")).Body);
         Assert.Equal(404, (await host.GetAsync("/docs/nope/packages")).Status);
         Assert.Equal(2, (await JsonAsync(host, "/v3/search")).GetProperty("data").GetArrayLength());

@@ -33,7 +33,7 @@ public static class NuGetProtocol
         var leafEntries = leaves.Select(l => BuildLeafEntry(l, regUrl, baseUrl)).ToArray();
 
         var versionStrings = leaves.Select(l => l.Version)
-            .OrderBy(v => v, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(v => v, VersionComparer.Instance)
             .ToList();
         string lower = versionStrings[0].ToLowerInvariant();
         string upper = versionStrings[^1].ToLowerInvariant();

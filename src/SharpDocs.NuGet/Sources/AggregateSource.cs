@@ -21,7 +21,7 @@ public sealed class AggregateSource : INuGetSource
         foreach (var list in lists)
             foreach (var v in list)
                 if (seen.Add(v)) merged.Add(v);
-        merged.Sort(System.StringComparer.OrdinalIgnoreCase);
+        merged.Sort(Domain.VersionComparer.Instance);
         return merged.ToArray();
     }
     
@@ -53,7 +53,7 @@ public sealed class AggregateSource : INuGetSource
         foreach (var list in lists)
             foreach (var leaf in list)
                 if (seen.Add(leaf.Version)) merged.Add(leaf);
-        merged.Sort((a, b) => string.Compare(a.Version, b.Version, StringComparison.OrdinalIgnoreCase));
+        merged.Sort((a, b) => Domain.VersionComparer.Instance.Compare(a.Version, b.Version));
         return merged.ToArray();
     }
     

@@ -42,9 +42,9 @@ public sealed class LocalFolderSource : INuGetSource
                 catch (Exception ex) { log.LogWarning(ex, "Failed to read {File}", file); }
             }
         }
-        // Sort each id's versions ascending (ordinal string order).
+        // Sort each id's versions ascending (NuGet version order).
         foreach (var list in _byId.Values)
-            list.Sort((a, b) => string.Compare(a.Version, b.Version, StringComparison.OrdinalIgnoreCase));
+            list.Sort((a, b) => VersionComparer.Instance.Compare(a.Version, b.Version));
         
         // Latest leaf per id → search hits.
         _latestHits = _byId.Values
