@@ -115,7 +115,7 @@ public sealed class ProjectRegistryRuleTests
     [Fact]
     public void MergeContent_lets_a_non_empty_overlay_value_win()
     {
-        var base_ = new LocaleContent
+        var baseContent = new LocaleContent
         {
             Title = "Base",
             Description = "Base description",
@@ -127,12 +127,12 @@ public sealed class ProjectRegistryRuleTests
             Sidebar = [new SidebarGroup { Label = "", Items = [new SidebarItem { Label = "Ett" }] }],
         };
 
-        var merged = ProjectRegistry.MergeContent(base_, overlay);
+        var merged = ProjectRegistry.MergeContent(baseContent, overlay);
 
         Assert.Equal(("Overlay", "Base description"), (merged.Title, merged.Description));
         Assert.Equal("Group", merged.Sidebar[0].Label);
         Assert.Equal(("Ett", "one"), (merged.Sidebar[0].Items[0].Label, merged.Sidebar[0].Items[0].Slug));
-        Assert.NotSame(base_.Sidebar[0], ProjectRegistry.MergeContent(base_, null).Sidebar[0]);
+        Assert.NotSame(baseContent.Sidebar[0], ProjectRegistry.MergeContent(baseContent, null).Sidebar[0]);
     }
 
     [Fact]

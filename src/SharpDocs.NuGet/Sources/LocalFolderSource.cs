@@ -18,7 +18,7 @@ public sealed class LocalFolderSource : INuGetSource
         _byId = new Dictionary<string, List<RegistrationLeaf>>(StringComparer.OrdinalIgnoreCase);
         _idsByRoot = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         
-        var byKey = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var root in registry.ArtifactRoots)
         {
             var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -33,7 +33,7 @@ public sealed class LocalFolderSource : INuGetSource
                     var leaf = NuspecParser.ReadFromNupkg(file);
                     if (leaf is null) continue;
                     var key = leaf.Id + "@" + leaf.Version;
-                    if (!byKey.Add(key)) continue; // same package in two roots → first wins
+                    if (!seenKeys.Add(key)) continue; // same package in two roots → first wins
                     if (!_byId.TryGetValue(leaf.Id, out var list))
                         _byId[leaf.Id] = list = new List<RegistrationLeaf>();
                     list.Add(leaf);

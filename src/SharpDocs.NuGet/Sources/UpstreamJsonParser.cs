@@ -56,7 +56,7 @@ internal static class UpstreamJsonParser
         return new SearchHit
         {
             Id = id,
-            Version = hit.TryGetProperty("version", out JsonElement verEl2) ? verEl2.GetString() ?? "" : "",
+            Version = hit.TryGetProperty("version", out JsonElement versionEl) ? versionEl.GetString() ?? "" : "",
             Description = hit.TryGetProperty("description", out JsonElement descEl) ? descEl.GetString() : null,
             Authors = ParseAuthors(hit),
             ProjectUrl = hit.TryGetProperty("projectUrl", out JsonElement projEl) ? projEl.GetString() : null,

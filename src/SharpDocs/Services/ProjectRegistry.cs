@@ -319,28 +319,28 @@ public sealed class ProjectRegistry
     /// Overlay merge: base + optional per-locale overlay into a fresh content object.
     /// <para>
     /// The sidebar is always copied, so the result never shares groups or items with
-    /// <paramref name="base_"/> or with another locale's result.
+    /// <paramref name="baseContent"/> or with another locale's result.
     /// </para>
     /// </summary>
-    internal static LocaleContent MergeContent(LocaleContent base_, LocaleContent? overlay)
+    internal static LocaleContent MergeContent(LocaleContent baseContent, LocaleContent? overlay)
     {
         if (overlay is null)
-            return new LocaleContent { Title = base_.Title, Description = base_.Description, Sidebar = CloneSidebar(base_.Sidebar) };
+            return new LocaleContent { Title = baseContent.Title, Description = baseContent.Description, Sidebar = CloneSidebar(baseContent.Sidebar) };
         return new LocaleContent
         {
-            Title = NonEmpty(overlay.Title) ?? base_.Title,
-            Description = NonEmpty(overlay.Description) ?? base_.Description,
-            Sidebar = MergeSidebar(base_.Sidebar, overlay.Sidebar),
+            Title = NonEmpty(overlay.Title) ?? baseContent.Title,
+            Description = NonEmpty(overlay.Description) ?? baseContent.Description,
+            Sidebar = MergeSidebar(baseContent.Sidebar, overlay.Sidebar),
         };
     }
 
     /// <summary>Element-wise merge: positional matching, an overlay's non-empty value wins, the base's shows through where empty.</summary>
-    private static List<SidebarGroup> MergeSidebar(List<SidebarGroup> base_, List<SidebarGroup> overlay)
+    private static List<SidebarGroup> MergeSidebar(List<SidebarGroup> baseGroups, List<SidebarGroup> overlay)
     {
-        var merged = new List<SidebarGroup>(base_.Count);
-        for (var i = 0; i < base_.Count; i++)
+        var merged = new List<SidebarGroup>(baseGroups.Count);
+        for (var i = 0; i < baseGroups.Count; i++)
         {
-            var g = base_[i];
+            var g = baseGroups[i];
             var o = i < overlay.Count ? overlay[i] : null;
             merged.Add(new SidebarGroup
             {
@@ -355,12 +355,12 @@ public sealed class ProjectRegistry
     /// Positional merge of sidebar items into fresh items; an overlay's non-empty label or slug
     /// wins, the base's shows through where empty.
     /// </summary>
-    private static List<SidebarItem> MergeItems(List<SidebarItem> base_, List<SidebarItem> overlay)
+    private static List<SidebarItem> MergeItems(List<SidebarItem> baseItems, List<SidebarItem> overlay)
     {
-        var merged = new List<SidebarItem>(base_.Count);
-        for (var i = 0; i < base_.Count; i++)
+        var merged = new List<SidebarItem>(baseItems.Count);
+        for (var i = 0; i < baseItems.Count; i++)
         {
-            var it = base_[i];
+            var it = baseItems[i];
             var ov = i < overlay.Count ? overlay[i] : null;
             merged.Add(new SidebarItem
             {
