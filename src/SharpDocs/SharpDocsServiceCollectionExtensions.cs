@@ -1,8 +1,10 @@
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using SharpDocs.NuGet.Sources;
 using SharpDocs.Services;
+using System.Net;
 
 namespace SharpDocs;
 
@@ -17,11 +19,11 @@ public static class SharpDocsServiceCollectionExtensions
         services.Configure<SharpDocsOptions>(configuration.GetSection(sectionName));
 
         // Default HttpClient with automatic gzip/deflate decompression.
-        services.AddHttpClient(Microsoft.Extensions.Options.Options.DefaultName)
-            .ConfigurePrimaryHttpMessageHandler(() => new System.Net.Http.SocketsHttpHandler
+        services.AddHttpClient(Options.DefaultName)
+            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
             {
-                AutomaticDecompression = System.Net.DecompressionMethods.GZip
-                    | System.Net.DecompressionMethods.Deflate,
+                AutomaticDecompression = DecompressionMethods.GZip
+                    | DecompressionMethods.Deflate,
             });
 
         // FeedGate is filled in once the registry is built and decides whether
@@ -46,9 +48,9 @@ public static class SharpDocsServiceCollectionExtensions
         {
             var local = sp.GetRequiredService<LocalFolderSource>();
             var resolver = sp.GetRequiredService<UpstreamResolver>();
-            var http = sp.GetRequiredService<System.Net.Http.IHttpClientFactory>();
-            var loggers = sp.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>();
-            var opts = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<SharpDocsOptions>>().Value;
+            var http = sp.GetRequiredService<IHttpClientFactory>();
+            var loggers = sp.GetRequiredService<ILoggerFactory>();
+            var opts = sp.GetRequiredService<IOptions<SharpDocsOptions>>().Value;
 
             var timeout = TimeSpan.FromSeconds(Math.Max(1, opts.UpstreamTimeoutSeconds));
             var sources = new List<INuGetSource> { local };

@@ -1,6 +1,7 @@
 #nullable enable
 namespace SharpDocs.Filters;
 
+using Microsoft.AspNetCore.Http;
 using SharpDocs.Services;
 
 /// <summary>
@@ -15,9 +16,9 @@ public static class ProjectContextExtensions
 {
     private const string ItemsKey = "SharpDocs.ProjectContext";
 
-    public static ProjectContext? GetProjectContext(this Microsoft.AspNetCore.Http.HttpContext ctx)
+    public static ProjectContext? GetProjectContext(this HttpContext ctx)
         => ctx.Items[ItemsKey] as ProjectContext;
 
-    internal static void SetProjectContext(this Microsoft.AspNetCore.Http.HttpContext ctx, ProjectContext value)
+    internal static void SetProjectContext(this HttpContext ctx, ProjectContext value)
         => ctx.Items[ItemsKey] = value;
 }

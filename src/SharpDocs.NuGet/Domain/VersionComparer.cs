@@ -1,4 +1,6 @@
 #nullable enable
+using System.Globalization;
+
 namespace SharpDocs.NuGet.Domain;
 
 /// <summary>
@@ -36,8 +38,8 @@ public sealed class VersionComparer : IComparer<string>
     // Numeric parts compare by value and sort before text parts; text compares ignoring case.
     private static int ComparePart(string a, string b)
     {
-        bool aNumber = long.TryParse(a, System.Globalization.NumberStyles.None, null, out var an);
-        bool bNumber = long.TryParse(b, System.Globalization.NumberStyles.None, null, out var bn);
+        bool aNumber = long.TryParse(a, NumberStyles.None, null, out var an);
+        bool bNumber = long.TryParse(b, NumberStyles.None, null, out var bn);
         if (aNumber && bNumber) return an.CompareTo(bn);
         if (aNumber != bNumber) return aNumber ? -1 : 1;
         return string.Compare(a, b, StringComparison.OrdinalIgnoreCase);

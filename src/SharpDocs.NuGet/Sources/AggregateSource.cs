@@ -1,3 +1,5 @@
+using SharpDocs.NuGet.Domain;
+
 namespace SharpDocs.NuGet.Sources;
 /// <summary>
 /// Queries multiple sources, merges and deduplicates results.
@@ -21,7 +23,7 @@ public sealed class AggregateSource : INuGetSource
         foreach (var list in lists)
             foreach (var v in list)
                 if (seen.Add(v)) merged.Add(v);
-        merged.Sort(Domain.VersionComparer.Instance);
+        merged.Sort(VersionComparer.Instance);
         return merged.ToArray();
     }
     
@@ -45,25 +47,25 @@ public sealed class AggregateSource : INuGetSource
         return null;
     }
     
-    public async Task<IReadOnlyList<Domain.RegistrationLeaf>> GetRegistrationLeavesAsync(string id, CancellationToken ct)
+    public async Task<IReadOnlyList<RegistrationLeaf>> GetRegistrationLeavesAsync(string id, CancellationToken ct)
     {
         var lists = await Task.WhenAll(_sources.Select(s => s.GetRegistrationLeavesAsync(id, ct)));
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var merged = new List<Domain.RegistrationLeaf>();
+        var merged = new List<RegistrationLeaf>();
         foreach (var list in lists)
             foreach (var leaf in list)
                 if (seen.Add(leaf.Version)) merged.Add(leaf);
-        merged.Sort((a, b) => Domain.VersionComparer.Instance.Compare(a.Version, b.Version));
+        merged.Sort((a, b) => VersionComparer.Instance.Compare(a.Version, b.Version));
         return merged.ToArray();
     }
     
-    public async Task<IReadOnlyList<Domain.SearchHit>> SearchAsync(string q, int skip, int take, CancellationToken ct)
+    public async Task<IReadOnlyList<SearchHit>> SearchAsync(string q, int skip, int take, CancellationToken ct)
     {
         // Fetch more from each so the merged page is complete.
         var fetchTake = skip + take;
         var lists = await Task.WhenAll(_sources.Select(s => s.SearchAsync(q, 0, fetchTake, ct)));
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var merged = new List<Domain.SearchHit>();
+        var merged = new List<SearchHit>();
         foreach (var list in lists)
             foreach (var hit in list)
                 if (seen.Add(hit.Id)) merged.Add(hit);
@@ -79,7 +81,7 @@ public sealed class AggregateSource : INuGetSource
         foreach (var list in lists)
             foreach (var id in list)
                 if (seen.Add(id)) merged.Add(id);
-        merged.Sort(System.StringComparer.OrdinalIgnoreCase);
+        merged.Sort(StringComparer.OrdinalIgnoreCase);
         return (merged.Count > take ? merged.Take(take) : merged).ToArray();
     }
 }

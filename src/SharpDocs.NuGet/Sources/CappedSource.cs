@@ -1,3 +1,5 @@
+using SharpDocs.NuGet.Domain;
+
 namespace SharpDocs.NuGet.Sources;
 /// <summary>Clamps search/autocomplete take.</summary>
 public sealed class CappedSource : INuGetSource
@@ -17,12 +19,12 @@ public sealed class CappedSource : INuGetSource
         => _inner.OpenNupkgAsync(id, version, ct);
     public Task<byte[]?> OpenNuspecAsync(string id, string version, CancellationToken ct)
         => _inner.OpenNuspecAsync(id, version, ct);
-    public Task<IReadOnlyList<Domain.RegistrationLeaf>> GetRegistrationLeavesAsync(string id, CancellationToken ct)
+    public Task<IReadOnlyList<RegistrationLeaf>> GetRegistrationLeavesAsync(string id, CancellationToken ct)
         => _inner.GetRegistrationLeavesAsync(id, ct);
     
-    public Task<IReadOnlyList<Domain.SearchHit>> SearchAsync(string q, int skip, int take, CancellationToken ct)
+    public Task<IReadOnlyList<SearchHit>> SearchAsync(string q, int skip, int take, CancellationToken ct)
     {
-        if (_maxTake == 0) return Task.FromResult<IReadOnlyList<Domain.SearchHit>>(Array.Empty<Domain.SearchHit>());
+        if (_maxTake == 0) return Task.FromResult<IReadOnlyList<SearchHit>>(Array.Empty<SearchHit>());
         return _inner.SearchAsync(q, skip, Math.Min(take, _maxTake), ct);
     }
     public Task<IReadOnlyList<string>> AutocompleteAsync(string? q, int take, CancellationToken ct)

@@ -2,6 +2,7 @@ using SharpDocs.NuGet.Domain;
 using SharpDocs.Services;
 using Microsoft.Extensions.Logging;
 using System.IO.Compression;
+using System.Xml.Linq;
 namespace SharpDocs.NuGet.Sources;
 /// <summary>
 /// Serves packages from the artifact folders. Indexes once at construction;
@@ -125,7 +126,7 @@ public sealed class LocalFolderSource : INuGetSource
             : null;
 }
 
-/// <summary>Minimal nuspec reader using <see cref="System.Xml.Linq.XElement"/> (no extra NuGet dependency).</summary>
+/// <summary>Minimal nuspec reader using <see cref="XElement"/> (no extra NuGet dependency).</summary>
 internal static class NuspecParser
 {
     /// <summary>Read nuspec from within a .nupkg (zip). Returns null if no nuspec or metadata element is found.</summary>
@@ -137,8 +138,8 @@ internal static class NuspecParser
             && !e.FullName.Contains('/') && !e.FullName.Contains('\\'));
         if (entry is null) return null;
         using var s = entry.Open();
-        var doc = System.Xml.Linq.XDocument.Load(s);
-        var ns = doc.Root?.GetDefaultNamespace() ?? System.Xml.Linq.XNamespace.None;
+        var doc = XDocument.Load(s);
+        var ns = doc.Root?.GetDefaultNamespace() ?? XNamespace.None;
         var meta = doc.Root?.Element(ns + "metadata");
         if (meta is null) return null;
         var fi = new FileInfo(path);
@@ -146,7 +147,7 @@ internal static class NuspecParser
     }
     
     private static RegistrationLeaf BuildLeaf(
-        System.Xml.Linq.XElement meta, System.Xml.Linq.XNamespace ns, string? path, DateTime published, long size)
+        XElement meta, XNamespace ns, string? path, DateTime published, long size)
     {
         string? Text(string name) => meta.Element(ns + name)?.Value;
         var id = Text("id") ?? throw new InvalidOperationException("nuspec missing id: " + path);
@@ -170,7 +171,7 @@ internal static class NuspecParser
     }
     
     private static IReadOnlyList<DependencyGroup> ParseDependencyGroups(
-        System.Xml.Linq.XElement meta, System.Xml.Linq.XNamespace ns)
+        XElement meta, XNamespace ns)
     {
         var deps = meta.Element(ns + "dependencies");
         if (deps is null) return Array.Empty<DependencyGroup>();
@@ -188,6 +189,6 @@ internal static class NuspecParser
             g.Elements(ns + "dependency").Select(ParseDep).ToArray())).ToArray();
     }
     
-    private static Dependency ParseDep(System.Xml.Linq.XElement d)
+    private static Dependency ParseDep(XElement d)
         => new((string?)d.Attribute("id") ?? "", (string?)d.Attribute("version"));
 }

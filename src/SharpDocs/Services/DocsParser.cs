@@ -3,6 +3,7 @@ using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
 using Markdig.Renderers.Html;
 using SharpDocs.Models;
+using System.Text;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
@@ -33,7 +34,7 @@ public static class DocsParser
 
         var headings = document.Descendants<HeadingBlock>()
             .Where(h => h.Level >= 2 && h.Level <= 3)
-            .Select(h => new Models.Heading(
+            .Select(h => new Heading(
                 Level: h.Level,
                 Text: InlineText(h.Inline),
                 Id: h.TryGetAttributes()?.Id ?? ""))
@@ -58,7 +59,7 @@ public static class DocsParser
 
         try
         {
-            var deserializer = new YamlDotNet.Serialization.DeserializerBuilder()
+            var deserializer = new DeserializerBuilder()
                 .WithNamingConvention(CamelCaseNamingConvention.Instance)
                 .IgnoreUnmatchedProperties()
                 .Build();
@@ -101,7 +102,7 @@ public static class DocsParser
     private static string InlineText(ContainerInline? inline)
     {
         if (inline is null) return "";
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (var child in inline)
         {
             switch (child)
@@ -122,7 +123,7 @@ public static class DocsParser
 
     private static string ExtractText(MarkdownDocument doc)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (var obj in doc.Descendants())
         {
             if (obj is LeafBlock leaf && leaf.Inline is not null)
@@ -140,4 +141,4 @@ public sealed record ParsedDocument(
     string? Description,
     string Html,
     string RawText,
-    List<Models.Heading> Headings);
+    List<Heading> Headings);
