@@ -96,7 +96,7 @@ public static class NuGetProtocol
         return new RegistrationLeafEntry(
             leafId,
             ["Package", "http://schema.nuget.org/catalog#Permalink"],
-            "00000000-0000-0000-0000-000000000000",
+            Guid.Empty.ToString(),
             leaf.Published,
             catalog,
             packageContent,

@@ -30,8 +30,6 @@ public static class DocsParser
 
         var html = Markdown.ToHtml(document, pipeline);
 
-        var rawTextOut = ExtractText(document);
-
         var headings = document.Descendants<HeadingBlock>()
             .Where(h => h.Level >= 2 && h.Level <= 3)
             .Select(h => new Heading(
@@ -41,7 +39,7 @@ public static class DocsParser
             .Where(h => !string.IsNullOrWhiteSpace(h.Text) && !string.IsNullOrWhiteSpace(h.Id))
             .ToList();
 
-        return new ParsedDocument(title, description, html, rawTextOut, headings);
+        return new ParsedDocument(title, description, html, ExtractText(document), headings);
     }
 
     public static (Dictionary<string, string> Values, string Body) SplitFrontmatter(string text)

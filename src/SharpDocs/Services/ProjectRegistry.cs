@@ -44,7 +44,7 @@ public sealed class ProjectRegistry
         if (!Directory.Exists(root))
             throw new DirectoryNotFoundException($"Docs root not found: {root}");
 
-        var sitePath = Path.Combine(root, "sharpdocs.json");
+        var sitePath = Path.Combine(root, DocsIndex.ProjectConfigFileName);
         if (!File.Exists(sitePath))
             throw new FileNotFoundException($"SharpDocs requires a sharpdocs.json at the docs root. Expected: {sitePath}");
 
@@ -141,7 +141,7 @@ public sealed class ProjectRegistry
         if (!Directory.Exists(projectDir))
             throw new DirectoryNotFoundException($"Project directory not found: {projectDir}");
 
-        var cfgPath = Path.Combine(projectDir, "sharpdocs.json");
+        var cfgPath = Path.Combine(projectDir, DocsIndex.ProjectConfigFileName);
         if (!File.Exists(cfgPath))
             throw new FileNotFoundException($"Per-project sharpdocs.json not found: {cfgPath}");
 
@@ -165,7 +165,7 @@ public sealed class ProjectRegistry
             throw new InvalidOperationException(
                 $"defaultLocale '{cfg.DefaultLocale}' is not in 'locales' [{string.Join(", ", cfg.Locales)}].");
 
-        var basePath = Path.Combine(projectDir, "site.json");
+        var basePath = Path.Combine(projectDir, DocsIndex.BaseSiteConfigFileName);
         if (!File.Exists(basePath))
             throw new FileNotFoundException($"Required base config 'site.json' not found at {basePath}.");
         var baseContent = JsonSerializer.Deserialize<LocaleContent>(File.ReadAllText(basePath), JsonOpts)
