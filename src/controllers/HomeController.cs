@@ -20,7 +20,7 @@ public sealed class HomeController : Controller
     [HttpGet]
     public IActionResult RootRedirect()
     {
-        // "/" and "/projects/{id}" both fall through when the resolved default project
+        // "/" and "/docs/{id}" both fall through when the resolved default project
         // turns out unusable: a site with zero valid projects has no root to redirect
         // to (the shell still renders; only this convenience redirect has nothing to
         // point at), and a degraded default project must not become a redirect target
@@ -30,7 +30,7 @@ public sealed class HomeController : Controller
     }
 
     /// <summary>
-    /// "/projects" (no id). With exactly one project registered, this behaves identically
+    /// "/" in multi-project mode. With exactly one project registered, this behaves identically
     /// to <see cref="ProjectRedirect"/> — redirect straight to that project's default-locale
     /// root — so a single-project multi-mode install still feels like single-project mode.
     /// With two or more, show the project picker.

@@ -2,7 +2,7 @@ namespace SharpDocs.Models;
 
 /// <summary>
 /// Localizable site content for a single locale: header strings plus the sidebar.
-/// Each locale (e.g. en, sv) lives at content/_site/locales/{locale}.json — editable by
+/// It comes from site.json with a site.{locale}.json overlay (e.g. en, sv) — editable by
 /// anyone, never touching C#.
 /// </summary>
 public sealed class LocaleContent

@@ -30,10 +30,10 @@ public sealed class SiteConfig
     /// <summary>GitHub repository URL for "Source" links, e.g. https://github.com/owner/repo. Optional.</summary>
     public string? Github { get; set; }
 
-    /// <summary>Base URL for third-party artifact source links, e.g. a GitHub blob prefix. Optional.</summary>
+    /// <summary>Single-project artifacts folder (<c>.nupkg</c> files), overriding SharpDocs:ArtifactsRoot. Optional.</summary>
     public string? Artifacts { get; set; }
 
-    /// <summary>Default locale (e.g. "en" or "sv"). Falls back to the loader's hardcoded default.</summary>
+    /// <summary>Default locale (e.g. "en" or "sv"); one of <see cref="Locales"/>.</summary>
     public string? DefaultLocale { get; set; }
 
     /// <summary>Supported locales. Optional.</summary>
@@ -42,7 +42,7 @@ public sealed class SiteConfig
     /// <summary>
     /// Multi-project mode: a flat list of projects, each with an id and a content
     /// path relative to the site content root. Omit for single-project sites, where
-    /// the site root itself holds the locale folders. Projects are not nested — e.g.
+    /// the site root itself holds the pages. Projects are not nested — e.g.
     /// <c>{ "id": "scry", "path": "scry" }</c> and <c>{ "id": "sharpdocs", "path": "sharpdocs" }</c>.
     /// </summary>
     public List<ProjectRef>? Projects { get; set; }
@@ -60,7 +60,7 @@ public sealed class ProjectRef
 
 /// <summary>
 /// Per-project settings that override the site defaults for a single docs project:
-/// a different GitHub repo, artifact-source host, default locale, or the set of
+/// a different GitHub repo, artifacts folder, default locale, or the set of
 /// locales this project actually ships.
 /// </summary>
 public sealed class ProjectConfig
@@ -68,16 +68,12 @@ public sealed class ProjectConfig
     /// <summary>GitHub repository URL for "Source" links, e.g. https://github.com/owner/repo. Optional.</summary>
     public string? Github { get; set; }
 
-    /// <summary>Base URL for third-party artifact source links, e.g. a GitHub blob prefix. Optional.</summary>
+    /// <summary>Artifacts folder (<c>.nupkg</c> files), relative to the project folder; <c>artifacts</c> when omitted.</summary>
     public string? Artifacts { get; set; }
 
-    /// <summary>Default locale for this project (e.g. "en" or "sv"). Falls back to the site default.</summary>
+    /// <summary>Default locale for this project (e.g. "en" or "sv"); one of <see cref="Locales"/>.</summary>
     public string? DefaultLocale { get; set; }
 
-    /// <summary>
-    /// Locales this project ships, e.g. ["en"] for an English-only project. Redundant if
-    /// the project simply contains no other locale folders — the folders themselves are
-    /// the real source of truth.
-    /// </summary>
+    /// <summary>Locales this project ships, e.g. ["en"] for an English-only project.</summary>
     public List<string> Locales { get; set; } = new();
 }
