@@ -30,7 +30,7 @@ public sealed class SiteConfig
     /// <summary>GitHub repository URL for "Source" links, e.g. https://github.com/owner/repo. Optional.</summary>
     public string? Github { get; set; }
 
-    /// <summary>Single-project artifacts folder (<c>.nupkg</c> files), overriding SharpDocs:ArtifactsRoot. Optional.</summary>
+    /// <summary>Single-project artifacts folder (<c>.nupkg</c> files), relative to the docs root, overriding SharpDocs:ArtifactsRoot. Optional.</summary>
     public string? Artifacts { get; set; }
 
     /// <summary>Default locale (e.g. "en" or "sv"); one of <see cref="Locales"/>.</summary>

@@ -47,7 +47,7 @@ public sealed class DocsHost : IAsyncDisposable
             ---
             title: Example page
             ---
-            Go [home](/index).
+            Go [home](/index) or [back](/).
 
             ## Install
 

@@ -91,6 +91,12 @@ public sealed class FeedTests
         await using (var host = await DocsHost.StartAsync(Packages("artifacts", "Acme.Core 1.0.0 core")))
             Assert.Equal("""[{"id":"Acme.Core","versions":["1.0.0"]}]""", (await host.GetAsync("/packages")).Body);
 
+        // sharpdocs.json's artifacts is relative to the docs root, not the content root.
+        var files = Packages("content/pkgs", "Acme.Core 2.0.0 core");
+        files["content/sharpdocs.json"] = files["content/sharpdocs.json"].Replace(" }", """, "artifacts": "pkgs" }""");
+        await using (var host = await DocsHost.StartAsync(files))
+            Assert.Equal("""[{"id":"Acme.Core","versions":["2.0.0"]}]""", (await host.GetAsync("/packages")).Body);
+
         await using (var host = await DocsHost.StartAsync(DocsHost.Site))
         {
             var (status, body, _) = await host.GetAsync("/v3/index.json");

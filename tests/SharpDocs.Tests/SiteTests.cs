@@ -50,6 +50,7 @@ public sealed class SiteTests(SiteFixture fixture) : IClassFixture<SiteFixture>
         Assert.Contains("""<a href="#install">Install</a>""", body);
         Assert.Contains("""<a href="#configure">Configure</a>""", body);
         Assert.Contains("""<a href="/en/index">home</a>""", body);
+        Assert.Contains("""<a href="/en/">back</a>""", body);
         Assert.DoesNotContain(DocsParser.LocaleBasePlaceholder, body);
     }
 

@@ -81,8 +81,8 @@ public static class DocsParser
     }
 
     /// <summary>
-    /// Prefixes root-relative link and image URLs (e.g. "/guide/foo") with
-    /// <see cref="LocaleBasePlaceholder"/>. Protocol-relative URLs ("//host")
+    /// Prefixes root-relative link and image URLs (e.g. "/guide/foo", or "/" for the
+    /// locale home) with <see cref="LocaleBasePlaceholder"/>. Protocol-relative URLs ("//host")
     /// and other URLs are left alone.
     /// </summary>
     private static void RewriteRootRelativeUrls(MarkdownDocument doc)
@@ -90,8 +90,8 @@ public static class DocsParser
         foreach (var link in doc.Descendants<LinkInline>())
         {
             var url = link.Url;
-            if (string.IsNullOrEmpty(url) || url.Length < 2) continue;
-            if (url[0] != '/' || url[1] == '/') continue;
+            if (string.IsNullOrEmpty(url)) continue;
+            if (url[0] != '/' || (url.Length > 1 && url[1] == '/')) continue;
 
             link.Url = LocaleBasePlaceholder + url;
         }

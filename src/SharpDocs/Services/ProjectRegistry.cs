@@ -97,7 +97,10 @@ public sealed class ProjectRegistry
         else
         {
             // Single project: the root IS the project. Id = "" (no slug segment).
-            var artifactsRoot = ResolvePath(RootConfig.Artifacts ?? options.Value.ArtifactsRoot, env.ContentRootPath);
+            // As in multi-project mode, sharpdocs.json's artifacts is relative to the folder that holds it.
+            var artifactsRoot = RootConfig.Artifacts is { } rootArtifacts
+                ? ResolvePath(rootArtifacts, root)
+                : ResolvePath(options.Value.ArtifactsRoot, env.ContentRootPath);
 
             var projectConfig = new ProjectConfig
             {
