@@ -52,8 +52,11 @@ public sealed class NuGetController : Controller
     [HttpGet("search")]
     public async Task<IActionResult> Search(string? q, int skip = 0, int take = 20, CancellationToken ct = default)
     {
-        var hits = await _source.SearchAsync(q ?? "", skip, take, ct);
-        return Ok(NuGetProtocol.BuildSearch(hits, hits.Count, BaseUrl));
+        // Fetch every match (up to NuGet's take limit of 1000, which upstreams enforce) so
+        // totalHits counts them all; the page is cut here.
+        var all = await _source.SearchAsync(q ?? "", 0, Math.Max(1000, skip + take), ct);
+        var hits = all.Skip(Math.Max(0, skip)).Take(Math.Max(0, take)).ToArray();
+        return Ok(NuGetProtocol.BuildSearch(hits, all.Count, BaseUrl));
     }
 
     [HttpGet("autocomplete")]

@@ -2,7 +2,9 @@ using System.IO.Compression;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Testing;
 
 // What the Web SDK generates in a host that references SharpDocs, so MVC finds its controllers and views.
 [assembly: Microsoft.AspNetCore.Mvc.ApplicationParts.ApplicationPart("SharpDocs")]
@@ -20,6 +22,7 @@ public sealed class DocsHost : IAsyncDisposable
 
     public string Url { get; }
     public HttpClient Client { get; }
+    public FakeLogCollector Logs => _app.Services.GetFakeLogCollector();
 
     private DocsHost(WebApplication app, string root)
     {
@@ -74,7 +77,7 @@ public sealed class DocsHost : IAsyncDisposable
             ApplicationName = typeof(DocsHost).Assembly.GetName().Name,
         });
         builder.WebHost.UseUrls("http://127.0.0.1:0");
-        builder.Logging.ClearProviders();
+        builder.Logging.ClearProviders().AddFakeLogging();
         builder.Configuration.AddInMemoryCollection(settings ?? new Dictionary<string, string?>());
         var sharpDocs = builder.Services.AddSharpDocs(builder.Configuration);
         configure?.Invoke(sharpDocs);
@@ -110,6 +113,8 @@ public sealed class DocsHost : IAsyncDisposable
         using var response = await Client.SendAsync(request);
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync(), response.Headers.Location?.OriginalString);
     }
+
+    public Task StopAsync() => _app.StopAsync();
 
     public async ValueTask DisposeAsync()
     {

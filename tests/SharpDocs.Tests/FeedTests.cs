@@ -54,7 +54,8 @@ public sealed class FeedTests
         var search = await JsonAsync(host, "/v3/search?q=tools");
         var hit = Assert.Single(search.GetProperty("data").EnumerateArray());
         Assert.Equal(("Acme.Tools", "2.0.0"), (hit.GetProperty("id").GetString(), hit.GetProperty("version").GetString()));
-        Assert.Equal(1, (await JsonAsync(host, "/v3/search?q=acme&skip=1&take=5")).GetProperty("data").GetArrayLength());
+        var paged = await JsonAsync(host, "/v3/search?q=acme&skip=1&take=1");
+        Assert.Equal((1, 2), (paged.GetProperty("data").GetArrayLength(), paged.GetProperty("totalHits").GetInt32()));
 
         var autocomplete = await JsonAsync(host, "/v3/autocomplete?q=acme&take=1");
         Assert.Equal(["Acme.Core"], autocomplete.GetProperty("data").EnumerateArray().Select(v => v.GetString()));

@@ -34,6 +34,12 @@ public sealed class UpstreamTests
         Assert.Equal(["Acme.Core", "Acme.Remote"], await IdsAsync(host, "/v3/search?q=acme"));
         Assert.Contains("local core", (await host.GetAsync("/v3/search?q=core")).Body);
         Assert.Equal(["Acme.Core", "Acme.Remote"], await IdsAsync(host, "/v3/autocomplete?q=acme"));
+
+        // A failed upstream request is logged with the URL that was requested.
+        await upstream.StopAsync();
+        Assert.Equal(404, (await host.GetAsync("/v3/flatcontainer/acme.remote/index.json")).Status);
+        Assert.Contains($"Upstream versions fetch failed for acme.remote ({upstream.Url}/v3/flatcontainer/acme.remote/index.json)",
+            host.Logs.GetSnapshot().Select(l => l.Message));
     }
 
     [Fact]

@@ -42,7 +42,7 @@ public sealed class UpstreamHttpSource(
         }
         catch (Exception ex)
         {
-            _log.LogWarning(ex, "Upstream versions fetch failed for {Id} ({Url})", id, _endpoints.ServiceIndexUrl);
+            _log.LogWarning(ex, "Upstream versions fetch failed for {Id} ({Url})", id, url);
             return Array.Empty<string>();
         }
     }
