@@ -55,7 +55,7 @@ public sealed class NuGetController : Controller
         // Fetch every match (up to NuGet's take limit of 1000, which upstreams enforce) so
         // totalHits counts them all; the page is cut here.
         var all = await _source.SearchAsync(q ?? "", 0, Math.Max(1000, skip + take), ct);
-        var hits = all.Skip(Math.Max(0, skip)).Take(Math.Max(0, take)).ToArray();
+        var hits = all.Skip(skip).Take(take).ToArray();
         return Ok(NuGetProtocol.BuildSearch(hits, all.Count, BaseUrl));
     }
 
